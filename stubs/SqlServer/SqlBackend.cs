@@ -11,20 +11,19 @@ using Microsoft.Data.Sqlite;
 
 namespace SqlServerStub
 {
-    public enum SqlColumnType { Bit, TinyInt, SmallInt, Int, BigInt, Real, Float, NVarChar, UniqueIdentifier, Binary, RowVersion }
+    public enum SqlColumnType { Bit, TinyInt, SmallInt, Int, BigInt, Float, NVarChar, UniqueIdentifier, Binary, RowVersion }
 
     public class SqlColumn
     {
         public string Name;
-        public SqlColumnType Type;
-        public int Length;          // NVarChar: characters, -1 = max; Binary/RowVersion: bytes
+        public SqlColumnType Type;  // NVarChar and Binary go as (max), RowVersion as binary(8)
     }
 
     public class SqlResult
     {
         public List<SqlColumn> Columns;    // null: no result set, only the count
         public List<object[]> Rows = new List<object[]>();
-        public long RowCount;
+        public long RowCount;             // of a result without columns
     }
 
     public class SqlParam
@@ -317,7 +316,6 @@ namespace SqlServerStub
                 // column metadata only
                 SqlResult res = Run(m_conn, Translate(m.Groups[1].Value), parameters);
                 res.Rows.Clear();
-                res.RowCount = 0;
                 yield return res;
                 if (m.Groups[2].Length > 0)
                 {
@@ -385,7 +383,6 @@ namespace SqlServerStub
                 if (!m.Groups[1].Success)
                 {
                     res.Rows = m_host.ConnectionIds().Select(id => new object[] { id }).ToList();
-                    res.RowCount = res.Rows.Count;
                 }
                 yield return res;
             }
@@ -414,7 +411,7 @@ namespace SqlServerStub
 
         SqlResult Scalar(string name, SqlColumnType type, object value)
         {
-            SqlResult res = new SqlResult { Columns = new List<SqlColumn> { new SqlColumn { Name = name, Type = type, Length = -1 } }, RowCount = 1 };
+            SqlResult res = new SqlResult { Columns = new List<SqlColumn> { new SqlColumn { Name = name, Type = type } } };
             res.Rows.Add(new object[] { value });
             return res;
         }
@@ -423,11 +420,11 @@ namespace SqlServerStub
         SqlResult Collations(string table)
         {
             SqlResult cols = Run(m_conn, String.Format("select cid + 1, name from pragma_table_info('{0}')", table.Trim('[', ']').Replace("'", "''")), null);
-            SqlResult res = new SqlResult { RowCount = cols.Rows.Count, Columns = new List<SqlColumn> {
+            SqlResult res = new SqlResult { Columns = new List<SqlColumn> {
                 new SqlColumn { Name = "colid", Type = SqlColumnType.Int },
-                new SqlColumn { Name = "name", Type = SqlColumnType.NVarChar, Length = -1 },
-                new SqlColumn { Name = "tds_collation_100", Type = SqlColumnType.Binary, Length = 5 },
-                new SqlColumn { Name = "collation_name", Type = SqlColumnType.NVarChar, Length = -1 } } };
+                new SqlColumn { Name = "name", Type = SqlColumnType.NVarChar },
+                new SqlColumn { Name = "tds_collation_100", Type = SqlColumnType.Binary },
+                new SqlColumn { Name = "collation_name", Type = SqlColumnType.NVarChar } } };
             res.Rows = cols.Rows.Select(r => new object[] { Convert.ToInt32(r[0]), r[1], null, null }).ToList();
             return res;
         }
@@ -504,7 +501,7 @@ namespace SqlServerStub
                         bool read = rdr.Read();
                         for (int i = 0; i < rdr.FieldCount; i++)
                         {
-                            res.Columns.Add(new SqlColumn { Name = rdr.GetName(i), Type = ColumnType(rdr.GetDataTypeName(i)), Length = -1 });
+                            res.Columns.Add(new SqlColumn { Name = rdr.GetName(i), Type = ColumnType(rdr.GetDataTypeName(i)) });
                         }
                         for (; read; read = rdr.Read())
                         {
@@ -523,7 +520,6 @@ namespace SqlServerStub
                             for (int i = 0; i < row.Length; i++)
                                 row[i] = FromSqlite(row[i], res.Columns[i].Type);
                         }
-                        res.RowCount = res.Rows.Count;
                         return res;
                     }
                 }
@@ -579,7 +575,6 @@ namespace SqlServerStub
                 case SqlColumnType.SmallInt: return Convert.ToInt16(value);
                 case SqlColumnType.Int: return Convert.ToInt32(value);
                 case SqlColumnType.BigInt: return Convert.ToInt64(value);
-                case SqlColumnType.Real: return Convert.ToSingle(value);
                 case SqlColumnType.Float: return Convert.ToDouble(value);
                 case SqlColumnType.UniqueIdentifier: return value is byte[] ? new Guid((byte[])value) : Guid.Parse(value.ToString());
                 case SqlColumnType.RowVersion: return BitConverter.GetBytes(Convert.ToInt64(value)).Reverse().ToArray();
