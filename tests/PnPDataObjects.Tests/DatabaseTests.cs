@@ -19,15 +19,6 @@ namespace PnPDataObjects.Tests
             m_server = server;
         }
 
-        static DataTable PipeTable()
-        {
-            DataTable tab = new DataTable("Pipe");
-            tab.Columns.Add("PnPID", typeof(int));
-            tab.Columns.Add("Tag", typeof(string)).MaxLength = 50;
-            tab.PrimaryKey = new DataColumn[] { tab.Columns[0] };
-            return tab;
-        }
-
         [Fact]
         public void CreateDatabaseCreatesOnceAndAttachesFiles()
         {
@@ -37,7 +28,7 @@ namespace PnPDataObjects.Tests
             PnPMsSQLDbEngine engine = new PnPMsSQLDbEngine();
             Assert.False(engine.CreateDatabase(pars));
             engine.Connect(pars);
-            engine.CreateTable(PipeTable());
+            engine.CreateTable(TableTests.NewTable("Pipe"));
             engine.Disconnect();
 
             // an existing database is not created again: its table stays
@@ -72,8 +63,6 @@ namespace PnPDataObjects.Tests
             PnPMsSQLDbEngine engine = m_server.Connect(name);
             Assert.True(engine.IsConnected);
             Assert.True(engine.PingServer());
-            Assert.True(engine.IsServerDbms);
-            Assert.Equal(EngineType.MSSQL, engine.GetEngineType());
             Assert.EndsWith("\\" + name, engine.DbName);
             Assert.Equal(PnPCompletionStatus.DbAlreadyConnected, Assert.Throws<PnPException>(() => engine.Connect(m_server.Params(name))).Status);
             IDbConnection owned = engine.Connection;

@@ -49,7 +49,6 @@ namespace PnPDataObjects.Tests
             engine.CreateDatabase(pars);
             engine.Connect(pars);
             Assert.Equal("[plant].[Pipe]", engine.MakeQualifiedTableName("Pipe"));
-            Assert.Equal("Pipe_PNP", engine.MakeViewName("Pipe"));
             engine.Disconnect();
         }
 

@@ -92,6 +92,27 @@ namespace PnPDataObjects.Tests
         }
 
         [Fact]
+        public void SavedRowsReadBackWithTheirTypes()
+        {
+            PnPMsSQLDbEngine engine = m_server.Connect();
+            DataTable tab = TableTests.NewTable("Typed", "Open", typeof(bool), "Size", typeof(byte), "Schedule", typeof(short),
+                "Length", typeof(long), "Weight", typeof(double), "Tag", typeof(string), "Uid", typeof(Guid));
+            engine.CreateTable(tab);
+            object[] values = { 1, true, (byte)2, (short)3, 4L, 5.5, "P-1", Guid.NewGuid() };
+            tab.Rows.Add(values);
+            engine.UpdateTable(tab);
+
+            using (IDataReader rdr = engine.GetReader("Typed", null, null, null, null, false, null))
+            {
+                object[] read = new object[values.Length];
+                Assert.True(rdr.Read());
+                rdr.GetValues(read);
+                Assert.Equal(values, read);
+            }
+            engine.Disconnect();
+        }
+
+        [Fact]
         public void DeleteRowsByIdsOrAll()
         {
             PnPMsSQLDbEngine engine = Instruments(m_server);
