@@ -35,8 +35,7 @@ namespace SqlServerStub
     public class SqlError : Exception
     {
         public int Number;
-        public byte Class;
-        public SqlError(int number, string message) : base(message) { Number = number; Class = 16; }
+        public SqlError(int number, string message) : base(message) { Number = number; }
     }
 
     public class SqlDatabaseHost
@@ -189,7 +188,6 @@ namespace SqlServerStub
         public int Spid { get; }
         public Guid ConnectionId { get; }
         public string Database { get; private set; }
-        public bool InTransaction { get { return m_intrans; } }
 
         public IEnumerable<SqlResult> ExecuteBatch(string sql, List<SqlParam> parameters)
         {
