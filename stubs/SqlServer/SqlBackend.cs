@@ -368,11 +368,12 @@ namespace SqlServerStub
             {
                 yield return m_host.QueryMaster(Translate(stmt.Remove(m.Index, m.Length).Insert(m.Index, "sysdatabases")));
             }
-            else if ((m = Regex.Match(stmt, @"^select\s+physical_name\s+from\s+\[?([^\]\.]+)\]?\.sys\.database_files\b", Opts)).Success)
+            else if ((m = Regex.Match(stmt, @"^select\s+physical_name\s+from\s+(?:\[([^\]]+)\]|(\w+))\.sys\.database_files\b", Opts)).Success)
             {
-                string[] db = m_host.Find(m.Groups[1].Value);
+                string name = m.Groups[1].Value + m.Groups[2].Value;
+                string[] db = m_host.Find(name);
                 if (db == null)
-                    throw new SqlError(911, String.Format("Database '{0}' does not exist. Make sure that the name is entered correctly.", m.Groups[1].Value));
+                    throw new SqlError(911, String.Format("Database '{0}' does not exist. Make sure that the name is entered correctly.", name));
                 yield return Scalar("physical_name", SqlColumnType.NVarChar, db[1]);
             }
             else if ((m = Regex.Match(stmt, @"^select\s+connection_id\s+from\s+sys\.dm_exec_connections(\s+where\s+session_id\s*=\s*@@spid)?$", Opts)).Success)
