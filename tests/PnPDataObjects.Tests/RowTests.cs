@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
 using System.Data.Common;
+using System.Data.SqlClient;
 using Autodesk.ProcessPower.DataObjects.DataTypes;
 using Autodesk.ProcessPower.DataObjects.DbEngine;
 using Autodesk.ProcessPower.DataObjects.Expression;
@@ -57,12 +58,13 @@ namespace PnPDataObjects.Tests
             List<PnPSortItem> desc = new List<PnPSortItem> { new PnPSortItem("Tag", ListSortDirection.Descending) };
             PnPSelectFilter ft = new PnPSelectFilter(new PnPCompareExpression("Tag", "like", "FT%"));
 
-            Assert.Equal(new object[] { 1, 2, 3 }, Column(engine.GetReader("Instrument", null, null, null, null, false, null), "PnPID"));
+            Assert.Equal(new object[] { 1, 2, 3 }, Column(engine.GetReader("Instrument", null, null, null, null, false, new List<PnPSortItem>()), "PnPID"));
             Assert.Equal(new object[] { 10, 20 }, Column(engine.GetReader("Instrument", null, null, null, new System.Collections.Specialized.StringCollection { "Loop" }, true, null), "Loop"));
             Assert.Equal(new object[] { "PT-2", "FT-3" }, Column(engine.GetReader("Instrument", "PnPID", Ids(2, 3), null, null, false, desc), "Tag"));
             Assert.Equal(new object[] { "FT-3", "FT-1" }, Column(engine.GetReader("Instrument", null, null, ft, null, false, desc), "Tag"));
             Assert.Equal(new object[] { "FT-3" }, Column(engine.GetReader("Instrument", "PnPID", Ids(2, 3), ft, null, false, null), "Tag"));
             Assert.Null(engine.GetReader("Instrument", "PnPID", Ids(), null, null, false, null));
+            Assert.Throws<SqlException>(() => engine.GetReader("Instrument", null, null, new PnPSelectFilter(new PnPCompareExpression("NoSuchColumn", "=", 1)), null, false, null));
             engine.Disconnect();
         }
 
@@ -117,6 +119,7 @@ namespace PnPDataObjects.Tests
         {
             PnPMsSQLDbEngine engine = Instruments(m_server);
             engine.DeleteRows("Instrument", "PnPID", Ids(1, 3));
+            Assert.Throws<SqlException>(() => engine.DeleteRows("Instrument", "NoSuchColumn", Ids(2)));
             Assert.Equal(new object[] { 2 }, Column(engine.GetReader("Instrument", null, null, null, null, false, null), "PnPID"));
             engine.DeleteRows("Instrument", "PnPID", null);
             Assert.False(engine.TableHasRows("Instrument"));

@@ -514,7 +514,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
                         sqlstr.Append(wherestr);
                     }
                 }
-                if (orderBy != null)
+                if (orderBy != null && orderBy.Count > 0)
                 {
                     bool bComma = false;
                     sqlstr.Append(" order by ");
@@ -548,6 +548,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
                     sqlcmd.Dispose();
                 }
                 HandleException(ex);
+                throw;
             }
             catch (Exception ex)
             {
@@ -556,6 +557,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
                     sqlcmd.Dispose();
                 }
                 HandleException(ex);
+                throw;
             }
 
             return rdr;
@@ -602,10 +604,12 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
             catch (SqlException ex)
             {
                 HandleException(ex);
+                throw;
             }
             catch (Exception ex)
             {
                 HandleException(ex);
+                throw;
             }
         }
 
