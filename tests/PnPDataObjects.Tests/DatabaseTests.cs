@@ -24,7 +24,7 @@ namespace PnPDataObjects.Tests
         {
             string name = m_server.NewName();
             Dictionary<string, object> pars = m_server.Params(name);
-            pars["Schema"] = "plant";
+            pars["schema"] = "plant";
             PnPMsSQLDbEngine engine = new PnPMsSQLDbEngine();
             Assert.False(engine.CreateDatabase(pars));
             engine.Connect(pars);
@@ -41,10 +41,10 @@ namespace PnPDataObjects.Tests
             string copy = Path.Combine(Path.GetDirectoryName(file), name + "Copy.mdf");
             File.Copy(file, copy);
             Dictionary<string, object> attach = m_server.Params(name + "Copy");
-            attach["Attach"] = true;
+            attach["attach"] = true;
             attach["AttachDBFilename"] = copy;
             Assert.True(engine.CreateDatabase(attach));
-            attach.Remove("Attach");
+            attach.Remove("attach");
             attach.Remove("AttachDBFilename");
             attach["Schema"] = "plant";
             engine.Connect(attach);
@@ -94,7 +94,7 @@ namespace PnPDataObjects.Tests
         [Fact]
         public void DatabaseFileNameOfKnownAndUnknownDatabases()
         {
-            string name = m_server.NewName();
+            string name = m_server.NewName() + " Unit-1";
             PnPMsSQLDbEngine engine = new PnPMsSQLDbEngine();
             engine.CreateDatabase(m_server.Params(name));
 

@@ -84,15 +84,15 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
                 {
                     dbfile = Convert.ToString(parameters[key]);
                 }
-                else if (String.Compare(key, "Attach") == 0)
+                else if (String.Compare(key, "Attach", true) == 0)
                 {
                     bAttach = Convert.ToBoolean(parameters[key]);
                 }
-                else if (String.Compare(key, "GrantPublicRole") == 0)
+                else if (String.Compare(key, "GrantPublicRole", true) == 0)
                     {
                     bGrantPublicRole = Convert.ToBoolean(parameters[key]);
                 }
-                else if (String.Compare(key, "Schema") == 0)
+                else if (String.Compare(key, "Schema", true) == 0)
                 {
                     schema = Convert.ToString(parameters[key]);
                 }
@@ -219,7 +219,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
                 {
                     dbfile = Convert.ToString(parameters[key]);
                 }
-                else if (String.Compare(key, "Attach") == 0)
+                else if (String.Compare(key, "Attach", true) == 0)
                 {
                     bool test = Convert.ToBoolean(parameters[key]);
                 }
@@ -239,7 +239,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
                     bConnected = true;
                 }
 
-                using (SqlCommand com = new SqlCommand(String.Format("Select physical_name from {0}.sys.database_files where type_desc='ROWS'", dbname), (SqlConnection)Connection))
+                using (SqlCommand com = new SqlCommand(String.Format("Select physical_name from [{0}].sys.database_files where type_desc='ROWS'", dbname), (SqlConnection)Connection))
                 {
                     com.Transaction = (SqlTransaction)Transaction;
                     com.Prepare();
