@@ -372,10 +372,10 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
                 if (ind > 0)
                 {
                     machine = database.Substring(0, ind);
-                    if (String.Compare(machine, ".") == 0 || String.Compare(machine, "(local)", true) == 0 || String.Compare(machine, "localhost", true) == 0)
-                    {
-                        machine = Environment.MachineName;
-                    }
+                }
+                if (String.Compare(machine, ".") == 0 || String.Compare(machine, "(local)", true) == 0 || String.Compare(machine, "localhost", true) == 0)
+                {
+                    machine = Environment.MachineName;
                 }
                 if (String.Compare(machine, Environment.MachineName, true) == 0)
                 {
