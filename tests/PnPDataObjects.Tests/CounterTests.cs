@@ -5,7 +5,7 @@ using Xunit;
 
 namespace PnPDataObjects.Tests
 {
-    // Job 14: block-allocated id counters
+    // Block-allocated id counters
     [Collection("SqlServer")]
     public class CounterTests
     {

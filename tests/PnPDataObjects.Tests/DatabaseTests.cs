@@ -8,7 +8,7 @@ using Xunit;
 
 namespace PnPDataObjects.Tests
 {
-    // Jobs 1-4 and 16: databases, connections and their ids
+    // Databases, connections and their ids
     [Collection("SqlServer")]
     public class DatabaseTests
     {

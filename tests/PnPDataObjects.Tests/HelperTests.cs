@@ -8,7 +8,7 @@ using Xunit;
 
 namespace PnPDataObjects.Tests
 {
-    // Jobs 17 and 18: SQL helpers and error mapping
+    // SQL helpers and error mapping
     [Collection("SqlServer")]
     public class HelperTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace PnPDataObjects.Tests
 {
-    // Jobs 9-13 and 15: reading, selecting, deleting, saving and copying rows, transactions
+    // Reading, selecting, deleting, saving and copying rows, transactions
     [Collection("SqlServer")]
     public class RowTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PnPDataObjects.Tests
 {
-    // Jobs 5-8: tables, views, indexes and catalog checks
+    // Tables, views, indexes and catalog checks
     [Collection("SqlServer")]
     public class TableTests
     {
