@@ -21,8 +21,8 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
         string          m_schema;
 
         #region DbEngine Properties
-        static int MAXTABLENAME { get; } = 56;
-        static int DB_E_NOTABLE { get; } = -2146232060;
+        const int MAXTABLENAME = 56;
+        const int DB_E_NOTABLE = -2146232060;
 
         #endregion
         #region DbEngine Methods
@@ -221,7 +221,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
                 }
                 else if (String.Compare(key, "Attach", true) == 0)
                 {
-                    bool test = Convert.ToBoolean(parameters[key]);
+                    Convert.ToBoolean(parameters[key]);
                 }
                 else
                 {
@@ -499,9 +499,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
 
                 if (filter != null && filter.Expression != null)
                 {
-                    string wherestr = null;
-
-                    wherestr = filter.Expression.ToSQLString(m_sqlformatter);
+                    string wherestr = filter.Expression.ToSQLString(m_sqlformatter);
 
                     if (where)
                     {

@@ -98,8 +98,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
 			if (dbengine.TableExists (PnPCounter.CounterName(tabname,colname)))
 				return;
 			
-			string sqlcmd = String.Empty;
-			sqlcmd = String.Format("Create table [{0}].{1}", dbengine.Schema, dbengine.ToIdentifier (PnPCounter.CounterName(tabname, colname)));
+			string sqlcmd = String.Format("Create table [{0}].{1}", dbengine.Schema, dbengine.ToIdentifier (PnPCounter.CounterName(tabname, colname)));
 			sqlcmd += "(cnt bigint identity (1,"+ PnPCounter.s_increment.ToString() + "),d char (1))";
 			using ( SqlCommand cmd = new SqlCommand() )
 			{
